@@ -46,7 +46,7 @@ namespace Abode
 
         private string[] arrFault;
 
-        private const string ABODE_BASE_URL = "https://my.goabode.com";
+        private static readonly string ABODE_BASE_URL = Environment.GetEnvironmentVariable("ABODE_BASE_URL") ?? "https://my.goabode.com";
         private const string sGraphicPath = "/images/HomeSeer/status/";
         private const string SPACE = " ";
         private const string COMMA = ",";
@@ -240,6 +240,7 @@ namespace Abode
 
         private void ParseLogin(string sReply)
         {
+            state.token = GetJSONItem("token", sReply);
         }
 
         private string GetPanel()
