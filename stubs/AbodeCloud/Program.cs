@@ -8,13 +8,13 @@ JsonArray accounts = JsonNode.Parse(File.ReadAllText(sAccountsPath)).AsArray();
 var tokens = new ConcurrentDictionary<string, JsonNode>();
 var accessTokens = new ConcurrentDictionary<string, string>();
 
-JsonNode SignedIn(HttpRequest request)
+IResult AccountPart(HttpRequest request, string sPart)
 {
     string sToken = request.Headers["ABODE-API-KEY"];
     string sAccessToken;
-    if (sToken == null || !tokens.ContainsKey(sToken) || !accessTokens.TryGetValue(sToken, out sAccessToken))
-        return null;
-    return request.Headers.Authorization == "Bearer " + sAccessToken ? tokens[sToken] : null;
+    if (sToken == null || !accessTokens.TryGetValue(sToken, out sAccessToken) || request.Headers.Authorization != "Bearer " + sAccessToken)
+        return Results.Unauthorized();
+    return Results.Content(tokens[sToken][sPart].ToJsonString(), "application/json");
 }
 
 app.MapPost("/api/auth2/login", (JsonObject login) =>
@@ -39,10 +39,8 @@ app.MapGet("/api/auth2/claims", (HttpRequest request) =>
     return Results.Json(new { access_token = accessTokens[sToken] });
 });
 
-app.MapGet("/api/v1/devices", (HttpRequest request) =>
-    SignedIn(request) is JsonNode account ? Results.Content(account["devices"].ToJsonString(), "application/json") : Results.Unauthorized());
+app.MapGet("/api/v1/devices", (HttpRequest request) => AccountPart(request, "devices"));
 
-app.MapGet("/api/v1/panel", (HttpRequest request) =>
-    SignedIn(request) is JsonNode account ? Results.Content(account["panel"].ToJsonString(), "application/json") : Results.Unauthorized());
+app.MapGet("/api/v1/panel", (HttpRequest request) => AccountPart(request, "panel"));
 
 app.Run();
