@@ -479,7 +479,7 @@ namespace Abode
             foreach (string h in headers)
                 request.Headers.Add(h);
 
-            request.Host = "my.goabode.com";
+            request.Host = new Uri(ABODE_BASE_URL).Authority;
 
             sErr = "";
             sReply = "";
@@ -526,7 +526,8 @@ namespace Abode
                     {
                         // Abode sends back cookies in response header... this snags the session cookie which is necessary for the websocket connection
                         string cookies = response.Headers["Set-Cookie"];
-                        storeCookies(cookies);
+                        if (cookies != null)
+                            storeCookies(cookies);
                     }
                     catch (Exception ex)
                     {
@@ -535,6 +536,8 @@ namespace Abode
                 catch (Exception ex)
                 {
                     Exception x = ex;
+                    if (x is WebException wx && wx.Response != null)
+                        wx.Response.Dispose();
                     sErr = x.Message;
                     sReply = "~" + sErr;
                     Console.WriteLine("Abode REST Error for " + path + " " + x.Message);
