@@ -526,7 +526,7 @@ namespace Abode
                     {
                         // Abode sends back cookies in response header... this snags the session cookie which is necessary for the websocket connection
                         string cookies = response.Headers["Set-Cookie"];
-                        if (cookies != null)
+                        if (Operators.CompareString(cookies, "", false) != 0)
                             storeCookies(cookies);
                     }
                     catch (Exception ex)
