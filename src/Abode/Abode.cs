@@ -281,7 +281,6 @@ namespace Abode
         private void ParseDevice(string sDeviceId, string sReply)
         {
             Console.WriteLine(sReply);
-            sReply = sReply;
         }
 
         private string GetDevice(string sDeviceId)
@@ -291,8 +290,7 @@ namespace Abode
 
         private bool ValidateSession()
         {
-            bool ValidateSessionRet = default;
-            return ValidateSessionRet;
+            return false;
         }
 
         private void Unschedule()
@@ -313,7 +311,7 @@ namespace Abode
 
         private string GetDataValue(string sKey)
         {
-            string Ret = GetUser();
+            string sUser = GetUser();
             bool bInitialized = Operators.CompareString(user.id, "", false) != 0;
             if (!bInitialized)
             {
@@ -322,7 +320,7 @@ namespace Abode
             }
             else
             {
-                ParseUser(Ret);
+                ParseUser(sUser);
                 GetAccessToken();
             }
 
@@ -331,8 +329,7 @@ namespace Abode
 
         private string GetChildDevice(string sKey)
         {
-            string GetChildDeviceRet = default;
-            return GetChildDeviceRet;
+            return null;
         }
 
         private void Updated()
@@ -423,8 +420,7 @@ namespace Abode
             }
             catch (Exception ex)
             {
-                Exception x = ex;
-                Console.WriteLine("Abode GetState " + x.Message);
+                Console.WriteLine("Abode GetState " + ex.Message);
             }
         }
 
@@ -451,8 +447,6 @@ namespace Abode
 
         private string DoHttpRequest(string method, string path, string body = null)
         {
-            string DoHttpRequestRet;
-
             string sErr = "";
             string sReply = "";
             string sLog = "";
@@ -500,9 +494,8 @@ namespace Abode
                 }
                 catch (Exception ex)
                 {
-                    Exception x = ex;
-                    sErr = x.Message;
-                    Console.WriteLine("Abode POST Error for " + path + " " + x.Message);
+                    sErr = ex.Message;
+                    Console.WriteLine("Abode POST Error for " + path + " " + ex.Message);
                 }
                 finally
                 {
@@ -521,7 +514,6 @@ namespace Abode
                     {
                         sReply = streamReader.ReadToEnd();
                     }
-                    sReply = sReply;
                     try
                     {
                         // Abode sends back cookies in response header... this snags the session cookie which is necessary for the websocket connection
@@ -535,12 +527,11 @@ namespace Abode
                 }
                 catch (Exception ex)
                 {
-                    Exception x = ex;
-                    if (x is WebException wx && wx.Response != null)
+                    if (ex is WebException wx && wx.Response != null)
                         wx.Response.Dispose();
-                    sErr = x.Message;
+                    sErr = ex.Message;
                     sReply = "~" + sErr;
-                    Console.WriteLine("Abode REST Error for " + path + " " + x.Message);
+                    Console.WriteLine("Abode REST Error for " + path + " " + ex.Message);
                 }
                 finally
                 {
@@ -552,8 +543,7 @@ namespace Abode
                 }
             }
 
-            DoHttpRequestRet = sReply;
-            return DoHttpRequestRet;
+            return sReply;
         }
 
         private void connectEventSocket()
@@ -590,7 +580,6 @@ namespace Abode
             }
             catch (Exception ex)
             {
-                Exception x = ex;
             }
         }
 
@@ -639,7 +628,6 @@ namespace Abode
             }
             catch (Exception ex)
             {
-                Exception x = ex;
             }
         }
 
