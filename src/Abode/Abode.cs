@@ -162,9 +162,7 @@ namespace Abode
                 slash = @"/";
             else
             {
-                {
-                    slash = @"\";
-                }
+                slash = @"\";
             }
 
             state.webSocketConnectAttempt = false;
@@ -192,39 +190,35 @@ namespace Abode
 
         public string GetJSONItem(string sKey, string sPayload)
         {
-            int iStart = Strings.InStr(sPayload, @"" + q + "" + sKey + "" + q + ":", CompareMethod.Binary);
+            int iStart = Strings.InStr(sPayload, q + sKey + q + ":", CompareMethod.Binary);
             if (iStart == 0)
                 return "";
 
+            iStart = iStart + (sKey.Length + 3);
+            string sEndChr = "";
+            string sStartChr = sPayload.Substring(iStart - 1, 1);
+            if (Operators.CompareString(sStartChr, q, false) == 0)
+                sEndChr = q;
+            else if (Operators.CompareString(sStartChr, @"[", false) == 0)
+                sEndChr = @"]";
+            else
             {
-                iStart = iStart + (sKey.Length + 3);
-                string sEndChr = "";
-                string sStartChr = sPayload.Substring(iStart - 1, 1);
-                if (Operators.CompareString(sStartChr, @"" + q + "", false) == 0)
-                    sEndChr = @"" + q + "";
-                else if (Operators.CompareString(sStartChr, @"[", false) == 0)
-                    sEndChr = @"]";
-                else
-                {
-                    {
-                        sEndChr = @"" + ",";
-                    }
-                }
+                sEndChr = COMMA;
+            }
 
-                int iEnd = Strings.InStr(iStart + 1, sPayload, sEndChr, CompareMethod.Binary);
+            int iEnd = Strings.InStr(iStart + 1, sPayload, sEndChr, CompareMethod.Binary);
+            if (iEnd == 0)
+            {
+                iEnd = Strings.InStr(iStart + 1, sPayload, "}", CompareMethod.Binary);
                 if (iEnd == 0)
-                {
-                    iEnd = Strings.InStr(iStart + 1, sPayload, "}", CompareMethod.Binary);
-                    if (iEnd == 0)
-                        return "";
-                }
+                    return "";
+            }
 
-                if (Operators.CompareString(sEndChr, @"" + ",", false) == 0)
-                    return sPayload.Substring(iStart - 1, iEnd - iStart);
-                else
-                {
-                    return sPayload.Substring(iStart, iEnd - iStart - 1);
-                }
+            if (Operators.CompareString(sEndChr, COMMA, false) == 0)
+                return sPayload.Substring(iStart - 1, iEnd - iStart);
+            else
+            {
+                return sPayload.Substring(iStart, iEnd - iStart - 1);
             }
         }
 
@@ -399,9 +393,9 @@ namespace Abode
             sType = GetJSONItem("mfa_type", sReply);
             if (Operators.CompareString(sType, "", false) != 0)
             {
-                user.mfa_enabled = "1";
+                user.mfa_enabled = ONE;
 
-                Console.WriteLine("" + Module1.sUsername + " is logged in and requires " + sType + " Multi-Factor Authentication");
+                Console.WriteLine(Module1.sUsername + " is logged in and requires " + sType + " Multi-Factor Authentication");
             }
             else if (sReply.Contains("token"))
             {
@@ -429,7 +423,7 @@ namespace Abode
             if (Operators.CompareString(new_mode, "", false) != 0)
             {
                 string sReply = DoHttpRequest("PUT", "/api/v1/panel/mode/1/" + new_mode);
-                if (Operators.CompareString(GetJSONItem("area", sReply), @"" + ONE + "", false) == 0)
+                if (Operators.CompareString(GetJSONItem("area", sReply), ONE, false) == 0)
                     // panel should tell us what mode it is now
                     state.localModeChange = new_mode;
             }
@@ -456,7 +450,7 @@ namespace Abode
                 headers.Add("ABODE-API-KEY:" + state.token);
 
             if (Operators.CompareString(state.access_token, "", false) != 0)
-                headers.Add(@"Authorization: Bearer " + state.access_token + "");
+                headers.Add("Authorization: Bearer " + state.access_token);
 
             if (Operators.CompareString(state.cookies, "", false) != 0)
                 headers.Add("Cookie:" + state.cookies);
