@@ -474,7 +474,7 @@ namespace Abode
             HttpWebResponse response = null;
 
             // Begin the POST
-            if (Operators.CompareString(method, "POST", false) == 0 && body is object)
+            if (Operators.CompareString(method, "POST", false) == 0 && body != null)
             {
                 request.ContentType = "application/json";
                 byte[] data = System.Text.Encoding.UTF8.GetBytes(body);
@@ -548,20 +548,20 @@ namespace Abode
 
                 if (Operators.CompareString(state.cookies, "", false) != 0)
                 {
-                    int pStart = Strings.InStr(state.cookies, "SESSION=", CompareMethod.Binary);
-                    if (pStart > 0)
+                    int iStart = Strings.InStr(state.cookies, "SESSION=", CompareMethod.Binary);
+                    if (iStart > 0)
                     {
-                        pStart = pStart + 8;
-                        string pEndS = Conversions.ToString(Strings.InStr(pStart, state.cookies, ";", CompareMethod.Binary));
-                        if (Conversions.ToDouble(pEndS) > 0d)
-                            sessionid = state.cookies.Substring(pStart - 1, (int)Math.Round(Conversions.ToDouble(pEndS) - pStart));
+                        iStart = iStart + 8;
+                        int iEnd = Strings.InStr(iStart, state.cookies, ";", CompareMethod.Binary);
+                        if (iEnd > 0)
+                            sessionid = state.cookies.Substring(iStart - 1, iEnd - iStart);
                     }
                 }
 
                 string[] sParams = new[] { "\"Origin=\"https://my.goabode.com/\"" };
                 if (Operators.CompareString(sessionid, "", false) != 0)
                 {
-                    sParams = (string[])Utils.CopyArray(sParams, new string[2]);
+                    Array.Resize(ref sParams, 2);
                     sParams[1] = "SESSION=\"" + sessionid + "\"";
                     sParams[1] = sessionid;
                 }
@@ -584,17 +584,17 @@ namespace Abode
 
         private void socketTimer_Elapsed(object Sender, System.Timers.ElapsedEventArgs e)
         {
-            ThreadPool.QueueUserWorkItem(a0 => checkSocketTimeout());
+            ThreadPool.QueueUserWorkItem(_ => checkSocketTimeout());
         }
 
         private void pingTimer_Elapsed(object Sender, System.Timers.ElapsedEventArgs e)
         {
-            ThreadPool.QueueUserWorkItem(a0 => sendPing());
+            ThreadPool.QueueUserWorkItem(_ => sendPing());
         }
 
         private void refreshTimer_Elapsed(object Sender, System.Timers.ElapsedEventArgs e)
         {
-            ThreadPool.QueueUserWorkItem(a0 => Refresh());
+            ThreadPool.QueueUserWorkItem(_ => Refresh());
         }
 
         private void checkSocketTimeout()

@@ -1,5 +1,4 @@
 using System;
-using System.Linq;
 using Microsoft.VisualBasic.CompilerServices;
 using Microsoft.VisualBasic;
 
@@ -16,7 +15,7 @@ namespace Abode
         {
             string[] cmdArgs = Environment.GetCommandLineArgs();
             string sResult;
-            if (Enumerable.Count(cmdArgs) == 3)
+            if (cmdArgs.Length == 3)
             {
                 sUsername = cmdArgs[1];
                 sPassword = cmdArgs[2];
