@@ -467,7 +467,7 @@ namespace Abode
             foreach (string h in headers)
                 request.Headers.Add(h);
 
-            request.Host = new Uri(ABODE_BASE_URL).Authority;
+            request.Host = request.RequestUri.Authority;
 
             sErr = "";
             sReply = "";
